@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.IO;
+using System.Reflection;
+
+using ICSharpCode.SharpZipLib.Zip;
+
+namespace Update
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+            // Expects the process name without ".exe" and the archive path.
+            string name = args[0];
+            string zip = args[1];
+
+            foreach (Process pProcess in Process.GetProcessesByName(name))
+            {
+                Thread.Sleep(3000);
+                pProcess.Kill();
+                Thread.Sleep(3000);
+            }
+
+            ZipFile zz = new ZipFile(zip);
+
+            string baseDir = Path.GetFullPath(Directory.GetCurrentDirectory());
+            // The trailing separator keeps the prefix check in GetEntryPath from accepting a
+            // sibling folder such as "C:\app2" when the base is "C:\app".
+            if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                baseDir += Path.DirectorySeparatorChar;
+            }
+
+            foreach (ZipEntry zEntry in zz)
+            {
+                string targetPath = GetEntryPath(baseDir, zEntry.Name);
+
+                Stream zipStream = zz.GetInputStream(zEntry.ZipFileIndex);
+                // FileMode.Create overwrites an existing file of the same name.
+                Stream streamWriter = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
+
+                byte[] data = new byte[4096];
+                int size = 0;
+
+                while ((size = zipStream.Read(data, 0, data.Length)) > 0)
+                {
+                    streamWriter.Write(data, 0, size);
+                }
+
+                zipStream.Close();
+                streamWriter.Close();
+            }
+
+            zz.Close();
+
+            Process.Start(GetFileInAppDirectory(name + ".exe"));                  
+        }
+
+        private static string GetEntryPath(string baseDir, string entryName)
+        {
+            // GetFullPath resolves ".." segments first, so an entry like "..\x.dll" is rejected;
+            // files extracted before it stay written.
+            string fullPath = Path.GetFullPath(Path.Combine(baseDir, entryName));
+            if (!fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new IOException("Archive entry lies outside the target folder: " + entryName);
+            }
+            return fullPath;
+        }
+
+        static string GetFileInAppDirectory(string relPath)
+        {
+	        string curDir = Path.GetDirectoryName(Assembly.GetCallingAssembly().GetName().CodeBase);
+
+	        curDir = curDir.Remove(0, 6);
+
+	        return curDir + @"\" + relPath;
+        }
+    }
+}
