@@ -73,11 +73,9 @@ namespace Update
 
         static string GetFileInAppDirectory(string relPath)
         {
-	        string curDir = Path.GetDirectoryName(Assembly.GetCallingAssembly().GetName().CodeBase);
+	        string curDir = Path.GetDirectoryName(new Uri(Assembly.GetCallingAssembly().GetName().CodeBase).LocalPath);
 
-	        curDir = curDir.Remove(0, 6);
-
-	        return curDir + @"\" + relPath;
+	        return Path.Combine(curDir, relPath);
         }
     }
 }
