@@ -37,6 +37,8 @@ namespace Update
             foreach (ZipEntry zEntry in zz)
             {
                 string targetPath = GetEntryPath(baseDir, zEntry.Name);
+                Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                if (zEntry.IsDirectory) continue;
 
                 Stream zipStream = zz.GetInputStream(zEntry.ZipFileIndex);
                 // FileMode.Create overwrites an existing file of the same name.

@@ -43,7 +43,7 @@ public class UpdateTests
         File.Copy("/bin/sleep", Path.Combine(app, name + ".exe"));
         File.WriteAllText(Path.Combine(app, "a.txt"), "old");
         Process running = Start(app, Path.Combine(app, name + ".exe"), "600");
-        string zip = Zip(name + ".exe", "#!/bin/sh\necho ran > started.txt\n", "a.txt", "new", "b.txt", "b");
+        string zip = Zip(name + ".exe", "#!/bin/sh\necho ran > started.txt\n", "a.txt", "new", "d/", "", "d/c.txt", "c");
 
         Process update = Start(app, "mono", "Update.exe " + name + " " + zip);
         update.WaitForExit();
@@ -51,7 +51,7 @@ public class UpdateTests
         Assert.Equal(0, update.ExitCode);
         Assert.True(running.WaitForExit(5000));
         Assert.Equal("new", File.ReadAllText(Path.Combine(app, "a.txt")));
-        Assert.Equal("b", File.ReadAllText(Path.Combine(app, "b.txt")));
+        Assert.Equal("c", File.ReadAllText(Path.Combine(app, "d", "c.txt")));
         string started = Path.Combine(app, "started.txt");
         for (int i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);
         Assert.True(File.Exists(started));
