@@ -24,7 +24,7 @@ namespace Update
                 Thread.Sleep(3000);
             }
 
-            ZipFile zz = new ZipFile(zip);
+            ZipFile zipFile = new ZipFile(zip);
 
             string baseDir = Path.GetFullPath(Directory.GetCurrentDirectory());
             // The trailing separator keeps the prefix check in GetEntryPath from accepting a
@@ -34,13 +34,13 @@ namespace Update
                 baseDir += Path.DirectorySeparatorChar;
             }
 
-            foreach (ZipEntry zEntry in zz)
+            foreach (ZipEntry zEntry in zipFile)
             {
                 string targetPath = GetEntryPath(baseDir, zEntry.Name);
                 Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                 if (zEntry.IsDirectory) continue;
 
-                Stream zipStream = zz.GetInputStream(zEntry.ZipFileIndex);
+                Stream zipStream = zipFile.GetInputStream(zEntry.ZipFileIndex);
                 // FileMode.Create overwrites an existing file of the same name.
                 Stream streamWriter = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
 
@@ -56,7 +56,7 @@ namespace Update
                 streamWriter.Close();
             }
 
-            zz.Close();
+            zipFile.Close();
 
             Process.Start(GetFileInAppDirectory(name + ".exe"));                  
         }
