@@ -17,10 +17,10 @@ namespace Update
             string name = args[0];
             string zip = args[1];
 
-            foreach (Process pProcess in Process.GetProcessesByName(name))
+            foreach (Process process in Process.GetProcessesByName(name))
             {
                 Thread.Sleep(3000);
-                pProcess.Kill();
+                process.Kill();
                 Thread.Sleep(3000);
             }
 
@@ -34,13 +34,13 @@ namespace Update
                 baseDir += Path.DirectorySeparatorChar;
             }
 
-            foreach (ZipEntry zEntry in zipFile)
+            foreach (ZipEntry entry in zipFile)
             {
-                string targetPath = GetEntryPath(baseDir, zEntry.Name);
+                string targetPath = GetEntryPath(baseDir, entry.Name);
                 Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
-                if (zEntry.IsDirectory) continue;
+                if (entry.IsDirectory) continue;
 
-                Stream zipStream = zipFile.GetInputStream(zEntry.ZipFileIndex);
+                Stream zipStream = zipFile.GetInputStream(entry.ZipFileIndex);
                 // FileMode.Create overwrites an existing file of the same name.
                 Stream streamWriter = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
 
