@@ -42,18 +42,18 @@ namespace Update
 
                 Stream zipStream = zipFile.GetInputStream(entry.ZipFileIndex);
                 // FileMode.Create overwrites an existing file of the same name.
-                Stream streamWriter = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
+                Stream fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
 
                 byte[] data = new byte[4096];
                 int size = 0;
 
                 while ((size = zipStream.Read(data, 0, data.Length)) > 0)
                 {
-                    streamWriter.Write(data, 0, size);
+                    fileStream.Write(data, 0, size);
                 }
 
                 zipStream.Close();
-                streamWriter.Close();
+                fileStream.Close();
             }
 
             zipFile.Close();
